@@ -278,8 +278,8 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
             // File.Create overwrites an existing file of the same name in that folder.
             using (FileStream fs = File.Create(getFilePath))
             {
-                // The UTF8Encoding(true) flag puts a byte-order mark at the start of each backup
-                // file.
+                // GetBytes writes no byte-order mark (the true flag only shapes GetPreamble), so
+                // each backup file holds exactly the text's UTF-8 bytes.
                 Byte[] info = new UTF8Encoding(true).GetBytes(msgInput);
                 fs.Write(info, 0, info.Length);
             }
