@@ -8,8 +8,7 @@ namespace Microsoft.BizTalk.Component.Interop
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class ComponentCategoryAttribute : Attribute
     {
-        public ComponentCategoryAttribute(string category) { Category = category; }
-        public string Category { get; private set; }
+        public ComponentCategoryAttribute(string category) { }
     }
 
     public static class CategoryTypes
