@@ -169,10 +169,10 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
         {
             Stream strmOrig = inmsg.BodyPart.Data;
            Microsoft.BizTalk.Message.Interop.IBaseMessageContext context = inmsg.Context;
-            // Both context reads happen outside the try block, so a message lacking these system
-            // properties throws from Execute instead of being logged.
-            string portIN = context.Read("ReceivePortName", "http://schemas.microsoft.com/BizTalk/2003/system-properties").ToString();
-            string fileIN = context.Read("ReceivedFileName", "http://schemas.microsoft.com/BizTalk/2003/system-properties").ToString();
+            // A property missing from the context reads as null; a missing file name then fails in
+            // the try block below and is logged like any other backup failure.
+            string portIN = (string)context.Read("ReceivePortName", "http://schemas.microsoft.com/BizTalk/2003/system-properties");
+            string fileIN = (string)context.Read("ReceivedFileName", "http://schemas.microsoft.com/BizTalk/2003/system-properties");
             // Any failure in lookup or writing is logged and swallowed, so a backup problem never
             // stops the message from being returned.
             try
@@ -222,18 +222,22 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
             cmd.CommandText = ("SELECT " + QuoteName(columnResult) + " FROM " + QuoteName(table) + " WHERE " + QuoteName(columnKey) + "=@keyId");
             cmd.Parameters.AddWithValue(@"@keyId", key);
             string filePathBackup = "";
-            con.Open();
-            SqlDataReader dr = cmd.ExecuteReader();
-            while (dr.Read() == true)
+            using (con)
             {
-                // Each row overwrites the previous value, so when several rows match the key only
-                // the last one read is used; with no match the value stays empty and one file is
-                // written beside the bare file name.
-                filePathBackup = dr[columnResult].ToString();
+                con.Open();
+                using (SqlDataReader dr = cmd.ExecuteReader())
+                {
+                    while (dr.Read() == true)
+                    {
+                        // Each row overwrites the previous value, so when several rows match the key only
+                        // the last one read is used; with no match the value stays empty and one file is
+                        // written beside the bare file name.
+                        filePathBackup = dr[columnResult].ToString();
+                    }
+                    dr.Close();
+                }
+                con.Close();
             }
-            dr.Close();
-            dr.Dispose();
-            con.Close();
             // A semicolon-separated value yields one backup per folder, e.g. "C:\a;D:\b" writes
             // the same content to C:\a\name and D:\b\name. A trailing semicolon adds an empty
             // entry.

@@ -110,11 +110,25 @@ public class BackupTests : IClassFixture<SqlServerFixture>
     [Fact]
     public void LogsOneErrorEntryWhenTheLookupFails()
     {
-        var msg = Execute(_db.ConnString, "dbo.[Missing]", "J3");
+        var onePooled = _db.ConnString + ";Max Pool Size=1;Connect Timeout=1";
+        var msg = Execute(onePooled, "dbo.[Missing]", "J3");
 
         Assert.Equal(Body, ReadRest(msg.BodyPart.Data));
         var entry = File.ReadAllText(Assert.Single(EventLogEntries()));
         Assert.Contains("error: no such table: dbo.Missing", entry);
         Assert.Contains("EvreRo Msg Pipeline", entry);
+
+        // The failed lookup gave its connection back to the pool, so the next backup gets it.
+        string a = NewDir();
+        _db.Sql("INSERT INTO dbo.[Backup] VALUES (@p0, @p1)", "J3", a);
+        Execute(onePooled, "dbo.[Backup]", "J3");
+        Assert.Equal(Body, File.ReadAllBytes(Path.Combine(a, "name.xml")));
+
+        // A message without a received file name is logged and still returned.
+        var utils = new MsgUtils { connString = _db.ConnString, table = "dbo.[Backup]", fieldFilePath = "Folders", fieldkey = "Name", valuekey = "J3" };
+        var noFileName = new Message(Body);
+        noFileName.Context.Write("ReceivePortName", SystemProperties, "PortIn");
+        Assert.Equal(Body, ReadRest(utils.Execute(null, noFileName).BodyPart.Data));
+        Assert.Equal(2, EventLogEntries().Length);
     }
 }
