@@ -183,7 +183,7 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
                 fileIN = fi.Name;
                 // Backup only runs when all five design-time settings are non-empty; otherwise the
                 // message passes through with no database access.
-                if (connString != "" && table != "" && fieldFilePath != "" && fieldkey != "" && valuekey != "")
+                if (!string.IsNullOrEmpty(connString) && !string.IsNullOrEmpty(table) && !string.IsNullOrEmpty(fieldFilePath) && !string.IsNullOrEmpty(fieldkey) && !string.IsNullOrEmpty(valuekey))
                 {
                     string fileContent = string.Empty;
                     // The original data stream is read for the backup, separate from the
@@ -197,9 +197,11 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
             }
             catch (Exception ex)
             {
-                EventLog log = new EventLog();
-                log.Source = "EvreRo Msg Pipeline";
-                log.WriteEntry("error: " + ex.Message.ToString(), EventLogEntryType.Error);
+                using (EventLog log = new EventLog())
+                {
+                    log.Source = "EvreRo Msg Pipeline";
+                    log.WriteEntry("error: " + ex.Message.ToString(), EventLogEntryType.Error);
+                }
             }
             // The body stream is put back and rewound so the next pipeline stage reads the message
             // from the start, unchanged by the backup read above.
@@ -230,18 +232,17 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
                     while (dr.Read() == true)
                     {
                         // Each row overwrites the previous value, so when several rows match the key only
-                        // the last one read is used; with no match the value stays empty and one file is
-                        // written beside the bare file name.
-                        filePathBackup = dr[columnResult].ToString();
+                        // the last one read is used; with no match the value stays empty and no file is
+                        // written.
+                        filePathBackup = dr[0].ToString();
                     }
                     dr.Close();
                 }
                 con.Close();
             }
             // A semicolon-separated value yields one backup per folder, e.g. "C:\a;D:\b" writes
-            // the same content to C:\a\name and D:\b\name. A trailing semicolon adds an empty
-            // entry.
-            string[] splitPath = filePathBackup.Split(';');
+            // the same content to C:\a\name and D:\b\name. Empty entries are skipped.
+            string[] splitPath = filePathBackup.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string path in splitPath)
             {
                 CreateFile(msgInput, path, fileName);
