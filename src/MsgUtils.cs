@@ -168,7 +168,7 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
         public IBaseMessage Execute(IPipelineContext pc, IBaseMessage inmsg)
         {
             Stream strmOrig = inmsg.BodyPart.Data;
-           Microsoft.BizTalk.Message.Interop.IBaseMessageContext context = inmsg.Context;
+            IBaseMessageContext context = inmsg.Context;
             // A property missing from the context reads as null; a missing file name then fails in
             // the try block below and is logged like any other backup failure.
             string portIN = (string)context.Read("ReceivePortName", "http://schemas.microsoft.com/BizTalk/2003/system-properties");
@@ -200,7 +200,7 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
                 using (EventLog log = new EventLog())
                 {
                     log.Source = "EvreRo Msg Pipeline";
-                    log.WriteEntry("error: " + ex.Message.ToString(), EventLogEntryType.Error);
+                    log.WriteEntry("error: " + ex.Message, EventLogEntryType.Error);
                 }
             }
             // The body stream is put back and rewound so the next pipeline stage reads the message
@@ -221,7 +221,7 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
             cmd.Connection = con;
             // Table and column names cannot be SQL parameters, so they are bracket-quoted; only
             // the key value goes in as a parameter.
-            cmd.CommandText = ("SELECT " + QuoteName(columnResult) + " FROM " + QuoteName(table) + " WHERE " + QuoteName(columnKey) + "=@keyId");
+            cmd.CommandText = "SELECT " + QuoteName(columnResult) + " FROM " + QuoteName(table) + " WHERE " + QuoteName(columnKey) + "=@keyId";
             cmd.Parameters.AddWithValue(@"@keyId", key);
             string filePathBackup = "";
             using (con)
@@ -229,7 +229,7 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
                 con.Open();
                 using (SqlDataReader dr = cmd.ExecuteReader())
                 {
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         // Each row overwrites the previous value, so when several rows match the key only
                         // the last one read is used; with no match the value stays empty and no file is
