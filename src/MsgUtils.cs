@@ -279,9 +279,9 @@ namespace EvreRo.Msg.Input.Pipeline.Utils
         /// </summary>
         public void CreateFile(string msgInput, string filePath, string fileName)
         {
-            string getFilePath = filePath + "\\" + fileName;
+            string fullFileName = filePath + "\\" + fileName;
             // File.Create overwrites an existing file of the same name in that folder.
-            using (FileStream fs = File.Create(getFilePath))
+            using (FileStream fs = File.Create(fullFileName))
             {
                 // GetBytes writes no byte-order mark (the true flag only shapes GetPreamble), so
                 // each backup file holds exactly the text's UTF-8 bytes.
