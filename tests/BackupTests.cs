@@ -85,11 +85,11 @@ public class BackupTests : IClassFixture<SqlServerFixture>
     public void WritesBodyIntoEachFolderOfTheLastRowForTheKey()
     {
         string x = NewDir(), a = NewDir(), b = NewDir();
-        _db.Sql("INSERT INTO dbo.[Backup] VALUES (@p0, @p1)", "J1", x);
-        _db.Sql("INSERT INTO dbo.[Backup] VALUES (@p0, @p1)", "J1", a + ";" + b);
+        _db.Sql("INSERT INTO dbo.[Backup] VALUES (@p0, @p1)", "IN", x);
+        _db.Sql("INSERT INTO dbo.[Backup] VALUES (@p0, @p1)", "IN", a + ";" + b);
         _db.Sql("INSERT INTO dbo.[Backup] VALUES (@p0, @p1)", "Other", x);
 
-        var msg = Execute(_db.ConnString, "dbo.[Backup]", "J1");
+        var msg = Execute(_db.ConnString, "dbo.[Backup]", "IN");
 
         Assert.Equal(Body, File.ReadAllBytes(Path.Combine(a, "name.xml")));
         Assert.Equal(Body, File.ReadAllBytes(Path.Combine(b, "name.xml")));
@@ -101,7 +101,7 @@ public class BackupTests : IClassFixture<SqlServerFixture>
     [Fact]
     public void PassesThroughWithoutDatabaseWhenASettingIsEmpty()
     {
-        var msg = Execute("Server=127.0.0.1,1;User Id=sa;Password=x", "", "J2");
+        var msg = Execute("Server=127.0.0.1,1;User Id=sa;Password=x", "", "NONE");
 
         Assert.Equal(Body, ReadRest(msg.BodyPart.Data));
         Assert.Empty(EventLogEntries());
@@ -111,7 +111,7 @@ public class BackupTests : IClassFixture<SqlServerFixture>
     public void LogsOneErrorEntryWhenTheLookupFails()
     {
         var onePooled = _db.ConnString + ";Max Pool Size=1;Connect Timeout=1";
-        var msg = Execute(onePooled, "dbo.[Missing]", "J3");
+        var msg = Execute(onePooled, "dbo.[Missing]", "RETRY");
 
         Assert.Equal(Body, ReadRest(msg.BodyPart.Data));
         var entry = File.ReadAllText(Assert.Single(EventLogEntries()));
@@ -120,12 +120,12 @@ public class BackupTests : IClassFixture<SqlServerFixture>
 
         // The failed lookup gave its connection back to the pool, so the next backup gets it.
         string a = NewDir();
-        _db.Sql("INSERT INTO dbo.[Backup] VALUES (@p0, @p1)", "J3", a);
-        Execute(onePooled, "dbo.[Backup]", "J3");
+        _db.Sql("INSERT INTO dbo.[Backup] VALUES (@p0, @p1)", "RETRY", a);
+        Execute(onePooled, "dbo.[Backup]", "RETRY");
         Assert.Equal(Body, File.ReadAllBytes(Path.Combine(a, "name.xml")));
 
         // A message without a received file name is logged and still returned.
-        var utils = new MsgUtils { connString = _db.ConnString, table = "dbo.[Backup]", fieldFilePath = "Folders", fieldkey = "Name", valuekey = "J3" };
+        var utils = new MsgUtils { connString = _db.ConnString, table = "dbo.[Backup]", fieldFilePath = "Folders", fieldkey = "Name", valuekey = "RETRY" };
         var noFileName = new Message(Body);
         noFileName.Context.Write("ReceivePortName", SystemProperties, "PortIn");
         Assert.Equal(Body, ReadRest(utils.Execute(null, noFileName).BodyPart.Data));
